@@ -168,4 +168,21 @@ namespace VanzariPrint
             }
         }
     }
+
+    internal static class Resurse
+    {
+        /// <summary>Octeții unei resurse puse în program (pictograma).</summary>
+        public static byte[] Octeti(string nume)
+        {
+            using (Stream s = typeof(Resurse).Assembly.GetManifestResourceStream(nume))
+            {
+                if (s == null) throw new FileNotFoundException("resursa „" + nume + "” lipsește din program");
+                using (MemoryStream m = new MemoryStream())
+                {
+                    s.CopyTo(m);
+                    return m.ToArray();
+                }
+            }
+        }
+    }
 }

@@ -1,0 +1,22 @@
+#!/bin/bash
+# Setup for VanzariPrint under Mono (as root, idempotent): installs from Debian what the program
+# and the tests need, builds and maps the host stand-ins of this folder.
+set -e
+cd "$(dirname "$0")"
+PACHETE="mono-complete libgdiplus xvfb xauth fonts-liberation gcc"
+if ! dpkg -s $PACHETE >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACHETE >/dev/null
+fi
+
+# kernel32: a small C library, mapped for the assembly VanzariPrint only (the installed copy is
+# the exe alone, so the map lives in Mono's per-assembly config, not beside the exe).
+LIB=/usr/local/lib/vanzariprint
+mkdir -p "$LIB" /etc/mono/assemblies/VanzariPrint
+cc -shared -fPIC -O2 -o "$LIB/libkernel32.so" kernel32.c
+cat > /etc/mono/assemblies/VanzariPrint/VanzariPrint.config <<CFG
+<configuration>
+  <dllmap dll="kernel32.dll" target="$LIB/libkernel32.so"/>
+</configuration>
+CFG
+echo "setup: gata"
