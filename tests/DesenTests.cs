@@ -8,17 +8,10 @@ namespace VanzariPrint.Tests
 {
     public class DesenTests
     {
-        static string DosarNou()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "vp-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         [Fact]
         public void Randeaza_ScrieOPaginaPngPentruFiecarePagina()
         {
-            string d = DosarNou();
+            string d = Ajutor.DosarNou();
             string desen = Path.Combine(d, "desen.json");
             File.WriteAllText(desen, "{\"v\":1,\"titlu\":\"t\",\"pagini\":["
                 + "{\"ops\":[[\"L\",0,100,595,100,2,\"#000000\",null],[\"T\",50,50,12,\"b\",\"#000000\",\"ĂȘ\",\"l\"]]},"

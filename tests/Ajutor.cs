@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace VanzariPrint.Tests
+{
+    static class Ajutor
+    {
+        public static string DosarNou()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "vp-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        public static int PortLiber()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
+        }
+    }
+}
