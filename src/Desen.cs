@@ -82,9 +82,10 @@ namespace VanzariPrint
     {
         public static void Pagina(Graphics g, DesenDoc d, int pagina, bool ecran, double f, CachePoze poze, Action<string> avert)
         {
-            // A printer does its own smoothing; the PNG gets antialiased lines and text.
+            // A printer does its own smoothing of lines; the PNG gets antialiased ones. Text is never
+            // grid-fitted, so it keeps the width FontDesen measures.
             g.SmoothingMode = ecran ? SmoothingMode.AntiAlias : SmoothingMode.None;
-            g.TextRenderingHint = ecran ? TextRenderingHint.AntiAlias : TextRenderingHint.SystemDefault;
+            g.TextRenderingHint = TextRenderingHint.AntiAlias;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             object[] ops = d.Pagini[pagina].Ops ?? new object[0];
             for (int i = 0; i < ops.Length; i++)
@@ -109,7 +110,7 @@ namespace VanzariPrint
                     // x is the left end, the middle or the right end of the line, by alignment.
                     if (al == "c") x -= fnt.Latime(s, m) / 2;
                     else if (al == "r") x -= fnt.Latime(s, m);
-                    fnt.Scrie(g, s, m, x, Nr(op, 2), ct.Value);
+                    fnt.Scrie(g, s, m, x, Nr(op, 2), ct.Value, f);
                     return;
                 case "L":
                     using (Pen p = Creion(op, 5, 6, 7, ecran, f))
@@ -212,14 +213,14 @@ namespace VanzariPrint
                     return masura.MeasureString(text, fo, PointF.Empty, FORMAT).Width;
         }
 
-        /// <summary>Scrie textul cu linia de bază la y (g are PageUnit în puncte).</summary>
-        public void Scrie(Graphics g, string text, double m, double x, double y, Color c)
+        /// <summary>Scrie textul cu linia de bază la y (g are PageUnit în puncte, f pixeli pe punct).</summary>
+        public void Scrie(Graphics g, string text, double m, double x, double y, Color c, double f)
         {
             // Text is placed in device pixels, the way it is measured: Mono's GDI+ puts text at the
             // wrong place and size when PageUnit is not Pixel.
             PointF[] p = { new PointF((float)x, (float)y), new PointF((float)x, (float)(y + m)) };
             using (Matrix lume = g.Transform) lume.TransformPoints(p);
-            float k = g.DpiY / 72f * g.PageScale;
+            float k = (float)f;
             float px = (float)Math.Sqrt(Math.Pow(p[1].X - p[0].X, 2) + Math.Pow(p[1].Y - p[0].Y, 2)) * k;
             // DrawString places the top of the line box; the ascent lifts it to the baseline.
             float urcare = px * familie.GetCellAscent(stil) / familie.GetEmHeight(stil);

@@ -142,7 +142,10 @@ namespace VanzariPrint
                     // StandardPrintController shows no progress dialog.
                     pd.PrintController = new System.Drawing.Printing.StandardPrintController();
                     pd.DocumentName = nume;
-                    if (!string.IsNullOrEmpty(imprimanta)) pd.PrinterSettings.PrinterName = imprimanta;
+                    // Mono throws while it loads the settings of a name it doesn't know, where Windows
+                    // leaves IsValid false; the check below reads IsValid either way.
+                    if (!string.IsNullOrEmpty(imprimanta))
+                        try { pd.PrinterSettings.PrinterName = imprimanta; } catch (NullReferenceException) { }
                     // IsValid is false when the name is unknown or no printer is installed; which
                     // message is shown depends on whether a name was given.
                     if (!pd.PrinterSettings.IsValid)

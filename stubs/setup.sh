@@ -3,7 +3,7 @@
 # and the tests need, builds and maps the host stand-ins of this folder.
 set -e
 cd "$(dirname "$0")"
-PACHETE="mono-complete libgdiplus xvfb xauth fonts-liberation gcc"
+PACHETE="mono-complete libgdiplus xvfb xauth fonts-liberation gcc cups cups-client cups-bsd"
 if ! dpkg -s $PACHETE >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACHETE >/dev/null
@@ -19,4 +19,13 @@ cat > /etc/mono/assemblies/VanzariPrint/VanzariPrint.config <<CFG
   <dllmap dll="kernel32.dll" target="$LIB/libkernel32.so"/>
 </configuration>
 CFG
+# printer: a CUPS backend writing each job into /var/spool/vanzari-print/<queue>, two raw queues
+# using it (Imprimanta-1 the default), and cupsd, which no service starts on a new machine.
+install -m 0700 imprimanta-dosar /usr/lib/cups/backend/dosar
+lpstat -r >/dev/null 2>&1 || cupsd
+for i in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.1; done
+for q in Imprimanta-1 Imprimanta-2; do
+    lpstat -p $q >/dev/null 2>&1 || lpadmin -p $q -E -v dosar:/var/spool/vanzari-print/$q -m raw 2>/dev/null
+done
+lpadmin -d Imprimanta-1
 echo "setup: gata"

@@ -3,6 +3,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 
+// The program keeps its log, options and Mono's printing state in statics: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VanzariPrint.Tests
 {
     static class Ajutor

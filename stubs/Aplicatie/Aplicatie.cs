@@ -35,7 +35,6 @@ namespace VanzariAplicatie
         public static readonly TimeSpan VALABIL = TimeSpan.FromMinutes(20);
 
         readonly HttpListener ascultator = new HttpListener();
-        readonly Thread fir;
         readonly object L = new object();
         readonly Dictionary<string, DateTime> coduri = new Dictionary<string, DateTime>();
         readonly HashSet<string> folosite = new HashSet<string>();
@@ -48,9 +47,16 @@ namespace VanzariAplicatie
         {
             Adresa = "http://127.0.0.1:" + port;
             ascultator.Prefixes.Add(Adresa + "/");
+            Sus();
+        }
+
+        /// <summary>The application goes down: nothing answers at its address until Sus.</summary>
+        public void Jos() { ascultator.Stop(); }
+
+        public void Sus()
+        {
             ascultator.Start();
-            fir = new Thread(Asculta) { IsBackground = true };
-            fir.Start();
+            new Thread(Asculta) { IsBackground = true }.Start();
         }
 
         public static int Main(string[] a)
@@ -68,6 +74,7 @@ namespace VanzariAplicatie
                 Console.WriteLine("  POST /admin/lucrare {calculator,titlu,desen,fel}");
                 Console.WriteLine("  GET  /admin/stare                          calculatoare și lucrări");
                 Console.WriteLine("  POST /admin/dezleaga {calculator}");
+                Console.WriteLine("  POST /admin/jos {\"secunde\":N}               oprită N secunde");
                 Thread.Sleep(Timeout.Infinite);
             }
             return 0;
@@ -188,6 +195,10 @@ namespace VanzariAplicatie
                     return new Dictionary<string, object> { ["id"] = AdaugaLucrare(Sir(b, "calculator"), Sir(b, "titlu"), desen, b.ContainsKey("fel") ? Sir(b, "fel") : null) };
                 case "GET /admin/stare":
                     return Stare();
+                case "POST /admin/jos":
+                    double js = double.Parse(Sir(b, "secunde"));
+                    ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(200); Jos(); Thread.Sleep(TimeSpan.FromSeconds(js)); Sus(); });
+                    return new Dictionary<string, object> { ["ok"] = true };
                 case "POST /admin/dezleaga":
                     if (Dezleaga(Sir(b, "calculator"))) return new Dictionary<string, object> { ["ok"] = true };
                     cod = 404; return Eroare("nu există calculatorul legat „" + Sir(b, "calculator") + "”");
