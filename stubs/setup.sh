@@ -3,7 +3,7 @@
 # and the tests need, builds and maps the host stand-ins of this folder.
 set -e
 cd "$(dirname "$0")"
-PACHETE="mono-complete libgdiplus xvfb xauth fonts-liberation gcc cups cups-client cups-bsd"
+PACHETE="mono-complete libgdiplus xvfb xauth fonts-liberation gcc cups cups-client cups-bsd x11-utils"
 if ! dpkg -s $PACHETE >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACHETE >/dev/null
@@ -19,6 +19,9 @@ cat > /etc/mono/assemblies/VanzariPrint/VanzariPrint.config <<CFG
   <dllmap dll="kernel32.dll" target="$LIB/libkernel32.so"/>
 </configuration>
 CFG
+# schtasks.exe and notepad.exe, started from PATH (Environment.SystemDirectory is empty under Mono).
+install -m 0755 schtasks.exe notepad.exe /usr/local/bin/
+
 # printer: a CUPS backend writing each job into /var/spool/vanzari-print/<queue>, two raw queues
 # using it (Imprimanta-1 the default), and cupsd, which no service starts on a new machine.
 install -m 0700 imprimanta-dosar /usr/lib/cups/backend/dosar
