@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VanzariPrint.Tests
 {
-    public class InstalareTests
+    public class InstalareTests : IDisposable
     {
         const string RUN = @"Software\Microsoft\Windows\CurrentVersion\Run";
         readonly string b = Ajutor.DosarNou();
@@ -23,6 +23,8 @@ namespace VanzariPrint.Tests
             opt = Optiuni.Citeste(new[] { "--dir", Path.Combine(b, "D"), "--sarcina", "T-" + id, "--run", "R-" + id,
                 "--desktop", Path.Combine(b, "K"), "--proba" });
         }
+
+        public void Dispose() { Instalare.CurataProba(opt); }
 
         static string Run(string nume)
         {
