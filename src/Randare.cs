@@ -61,21 +61,26 @@ namespace VanzariPrint
     // și marginile puse explicit pentru fiecare pagină.
     internal static class Tiparire
     {
+        // Mono ține lista imprimantelor în tabele statice fără lacăt: un singur fir le folosește odată.
+        private static readonly object lacat = new object();
+
         // Lista imprimantelor instalate.
         public static List<string> Imprimante()
         {
             var l = new List<string>();
             // Enumerating installed printers can throw when the spooler is unavailable; an empty
             // list is returned instead.
-            try { foreach (string n in System.Drawing.Printing.PrinterSettings.InstalledPrinters) l.Add(n); }
-            catch { }
+            lock (lacat)
+                try { foreach (string n in System.Drawing.Printing.PrinterSettings.InstalledPrinters) l.Add(n); }
+                catch { }
             return l;
         }
 
         public static string Implicita()
         {
-            try { return new System.Drawing.Printing.PrinterSettings().PrinterName ?? string.Empty; }
-            catch { return string.Empty; }
+            lock (lacat)
+                try { return new System.Drawing.Printing.PrinterSettings().PrinterName ?? string.Empty; }
+                catch { return string.Empty; }
         }
 
         public static bool Exista(string nume)
@@ -136,6 +141,7 @@ namespace VanzariPrint
             string numerImprimanta = imprimanta;
             try
             {
+                lock (lacat)
                 using (var pd = new System.Drawing.Printing.PrintDocument())
                 using (var poze = new CachePoze(d.Imagini))
                 {
@@ -212,6 +218,13 @@ namespace VanzariPrint
                         // A4 at 827 hundredths is about 595 pt.
                         double avLat = e.PageBounds.Width * 0.72;
                         double avIna = e.PageBounds.Height * 0.72;
+                        // Mono dă marginile hârtiei în picioare și pentru foaia culcată, pe care o tipărește culcată.
+                        if (e.PageSettings.Landscape && pd.DefaultPageSettings.Landscape && avIna > avLat)
+                        {
+                            double t = avLat;
+                            avLat = avIna;
+                            avIna = t;
+                        }
                         // A slack of 2 points stops rounding in the paper size from shrinking a
                         // page that really fits.
                         if (avLat + 2 < pg.Lat || avIna + 2 < pg.Ina)

@@ -72,6 +72,25 @@ namespace VanzariPrint.Tests
         }
 
         [Fact]
+        public void Agent_TiparesteCatFereastraCitesteImprimantele()
+        {
+            Optiuni opt = Opt();
+            Config c = Leaga(opt, "BIROU");
+            // What the status window and the tray menu do after every change the agent announces.
+            bool gata = false;
+            Thread fereastra = new Thread(() => { while (!Volatile.Read(ref gata)) { Tiparire.Imprimante(); Tiparire.Implicita(); } });
+            fereastra.Start();
+            string[] id = Enumerable.Range(1, 5).Select(i => ap.AdaugaLucrare(c.Id, "F" + i, Json.Parse(DESEN), null)).ToArray();
+            try
+            {
+                Porneste(opt);
+                Asteapta(() => id.All(i => Lucrarea(i).Stare == "tiparita" || Lucrarea(i).Stare == "eroare"));
+            }
+            finally { Volatile.Write(ref gata, true); fereastra.Join(); }
+            Assert.All(id, i => Assert.Equal("tiparita", Lucrarea(i).Stare));
+        }
+
+        [Fact]
         public void Agent_SareLucrareaLuataSiRaporteazaDesenulStricat()
         {
             string pdf = Path.Combine(dir, "pdf");

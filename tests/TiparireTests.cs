@@ -23,6 +23,20 @@ namespace VanzariPrint.Tests
         }
 
         [Fact]
+        public void Tipareste_FoaiaCulcataUmpleHartia()
+        {
+            DesenDoc d = DesenDoc.DinJson(Json.Parse("{\"pagini\":[{\"peisaj\":true,\"lat\":841.89,\"ina\":595.28,"
+                + "\"ops\":[[\"R\",10,10,820,570,null,\"#ff0000\",2,null]]}]}"));
+            System.Collections.Generic.List<string> avert = new System.Collections.Generic.List<string>();
+            int pagini;
+            string eroare;
+
+            Assert.True(Tiparire.Tipareste(d, null, Path.Combine(Ajutor.DosarNou(), "x.pdf"), "t", avert.Add, null, null, out pagini, out eroare), eroare);
+            Assert.Equal(1, pagini);
+            Assert.DoesNotContain(avert, a => a.Contains("micșorată"));
+        }
+
+        [Fact]
         public void Urmarire_HotarasteDupaCoada()
         {
             // Seen in the queue, then gone: it came out.
