@@ -26,8 +26,9 @@ install -m 0755 schtasks.exe notepad.exe /usr/local/bin/
 # using it (Imprimanta-1 the default), and cupsd, which no service starts on a new machine.
 install -m 0700 imprimanta-dosar /usr/lib/cups/backend/dosar
 # asks the scheduler, not pgrep: a cupsd killed a moment ago still stands in the process table
-lpstat -r 2>/dev/null | grep -q "scheduler is running" || cupsd
-for i in $(seq 50); do lpstat -r 2>/dev/null | grep -q "scheduler is running" && break; sleep 0.1; done
+raspunde() { lpstat -r 2>/dev/null | grep -q "scheduler is running"; }
+raspunde || cupsd
+for i in $(seq 50); do raspunde && break; sleep 0.1; done
 for q in Imprimanta-1 Imprimanta-2; do
     lpstat -p $q >/dev/null 2>&1 || lpadmin -p $q -E -v dosar:/var/spool/vanzari-print/$q -m raw 2>/dev/null
 done
