@@ -9,6 +9,9 @@ namespace VanzariPrint
     {
         private static Icon mare, mic;
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr h);
+
         // ---- căsuțele: totdeauna cu textul și mesajul programului însuși ----
 
         public static void Eroare(string m)
@@ -84,9 +87,12 @@ namespace VanzariPrint
                     using (Pen p = new Pen(Color.White, Math.Max(1f, bm.Width / 16f)))
                         g.DrawEllipse(p, r);
                 }
-                // GetHicon creates a new native handle that Icon.FromHandle does not own. Each
-                // call leaves one handle that the caller cannot free through this Icon.
-                return Icon.FromHandle(bm.GetHicon());
+                // GetHicon creates a new native handle that Icon.FromHandle does not own: the
+                // icon returned is a copy with a handle of its own, and this one is destroyed.
+                IntPtr h = bm.GetHicon();
+                Icon ic = (Icon)Icon.FromHandle(h).Clone();
+                DestroyIcon(h);
+                return ic;
             }
         }
 

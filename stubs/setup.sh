@@ -9,14 +9,16 @@ if ! dpkg -s $PACHETE >/dev/null 2>&1; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACHETE >/dev/null
 fi
 
-# kernel32: a small C library, mapped for the assembly VanzariPrint only (the installed copy is
-# the exe alone, so the map lives in Mono's per-assembly config, not beside the exe).
+# kernel32 and user32: small C libraries, mapped for the assembly VanzariPrint only (the installed
+# copy is the exe alone, so the map lives in Mono's per-assembly config, not beside the exe).
 LIB=/usr/local/lib/vanzariprint
 mkdir -p "$LIB" /etc/mono/assemblies/VanzariPrint
 cc -shared -fPIC -O2 -o "$LIB/libkernel32.so" kernel32.c
+cc -shared -fPIC -O2 -o "$LIB/libuser32.so" user32.c -lgdiplus
 cat > /etc/mono/assemblies/VanzariPrint/VanzariPrint.config <<CFG
 <configuration>
   <dllmap dll="kernel32.dll" target="$LIB/libkernel32.so"/>
+  <dllmap dll="user32.dll" target="$LIB/libuser32.so"/>
 </configuration>
 CFG
 # schtasks.exe and notepad.exe, started from PATH (Environment.SystemDirectory is empty under Mono).
