@@ -418,7 +418,7 @@ namespace VanzariPrint
             Dictionary<string, object> b = new Dictionary<string, object>();
             b["imprimanta"] = ImprimantaEfectiva(c);
             b["imprimante"] = Tiparire.Imprimante().ToArray();
-            b["versiune"] = "2026-10-25.1";
+            b["versiune"] = Program.VERSIUNE;
             b["calculator"] = Environment.MachineName;
             Raspuns r = Retea.Cere(c.Server, "POST", "/api/imprimanta/salut", b, c.Cheie, 15000);
             if (r.Cod == 200)
@@ -788,7 +788,7 @@ namespace VanzariPrint
                 StareAgent s = Stare;
                 Config c = Cfg;
                 Dictionary<string, object> d = new Dictionary<string, object>();
-                d["versiune"] = "2026-10-25.1";
+                d["versiune"] = Program.VERSIUNE;
                 d["proces"] = System.Diagnostics.Process.GetCurrentProcess().Id;
                 d["legat"] = c.Legat;
                 d["dezlegat"] = s.Dezlegat;

@@ -109,7 +109,7 @@ namespace VanzariPrint
                 new string[] { "Imprimanta:", string.IsNullOrEmpty(imprimanta) ? "(niciuna)" : imprimanta },
                 new string[] { "Legat la:", c.Legat ? c.Server : "—" },
                 new string[] { "Tipărită la:", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture) },
-                new string[] { "Versiunea programului:", "2026-10-25.1" },
+                new string[] { "Versiunea programului:", Program.VERSIUNE },
             };
             // Rows start 50 mm from the top and advance 7 mm each, so the six rows end near 92 mm.
             double y = 5 * MM * 10;

@@ -248,7 +248,7 @@ namespace VanzariPrint
 			lUltima.ForeColor = s.UltimaTitlu == string.Empty || s.UltimaOk
 				? SystemColors.ControlText : Color.FromArgb(153, 27, 27);
 
-			lVersiune.Text = "2026-10-25.1" +
+			lVersiune.Text = Program.VERSIUNE +
 				(s.Tiparite + s.Esuate > 0
 				   ? string.Format("  ·  de la pornire: {0} ieșite, {1} neieșite", s.Tiparite, s.Esuate)
 				   : string.Empty);
