@@ -283,17 +283,17 @@ namespace VanzariPrint
 
         void VeziConfig()
         {
-            DateTime luc;
-            try { luc = File.GetLastWriteTimeUtc(opt.FisierConfig); }
+            DateTime scrisLa;
+            try { scrisLa = File.GetLastWriteTimeUtc(opt.FisierConfig); }
             catch { return; }
             // Unchanged timestamp means nothing to reload; this is polled every loop pass.
-            lock (L) { if (luc == cfgCititLa) return; }
+            lock (L) { if (scrisLa == cfgCititLa) return; }
 
             Config nou = Config.Citeste(opt.FisierConfig);
             bool legaturaSchimbata;
             lock (L)
             {
-                cfgCititLa = luc;
+                cfgCititLa = scrisLa;
                 // Only a change of key or server resets the connection state; a name or printer
                 // edit keeps it.
                 legaturaSchimbata = nou.Cheie != cfg.Cheie || nou.Server != cfg.Server;
@@ -425,7 +425,7 @@ namespace VanzariPrint
             {
                 Online();
                 string nume = Json.Sir(r.J, "nume");
-                Config vechi = null;
+                Config deSalvat = null;
                 lock (L)
                 {
                     // The new name is applied only if the key used for this greeting is still
@@ -434,10 +434,10 @@ namespace VanzariPrint
                     {
                         Jurnal.Scrie("în aplicație, calculatorul se cheamă acum „" + nume + "”");
                         cfg.Nume = nume;
-                        vechi = cfg.Copie();
+                        deSalvat = cfg.Copie();
                     }
                 }
-                if (vechi != null) { SalveazaConfig(vechi); Anunta(); }
+                if (deSalvat != null) { SalveazaConfig(deSalvat); Anunta(); }
             }
             else if (r.Cod != 401) Offline(r);
 
@@ -476,7 +476,7 @@ namespace VanzariPrint
                 catch (Exception e) { gre = "desenul primit nu se poate citi: " + e.Message; }
                 if (doc != null && l.Titlu == string.Empty) l.Titlu = doc.Titlu;
 
-                int tip = 0;
+                int pagini = 0;
                 string impr = ImprimantaEfectiva(c);
                 string fis = doc != null ? FisierPentru(impr, l.Id, l.Titlu) : null;
                 l.Imprimanta = impr;
@@ -494,10 +494,10 @@ namespace VanzariPrint
                         fis != null ? " -> " + fis : string.Empty));
                     string motiv;
                     Tiparire.Tipareste(doc, impr, fis, l.Id, new Action<string>(Avert),
-                        new Action(TineInViata), new Func<bool>(Renunta), out tip, out motiv);
+                        new Action(TineInViata), new Func<bool>(Renunta), out pagini, out motiv);
                     gre = motiv;
                 }
-                l.Pagini = tip;
+                l.Pagini = pagini;
                 l.Motiv = gre ?? string.Empty;
                 // The outcome is saved before reporting, so a failed report is resent later
                 // without printing again.
@@ -517,14 +517,14 @@ namespace VanzariPrint
             }
 
             bool ok = l.Faza == "gata";
-            Dictionary<string, object> c2 = new Dictionary<string, object>();
-            c2["id"] = l.Id;
+            Dictionary<string, object> raport = new Dictionary<string, object>();
+            raport["id"] = l.Id;
             // The reason is capped at 200 characters; Scurt keeps 199 and adds an ellipsis.
-            if (ok) c2["pagini"] = l.Pagini; else c2["motiv"] = Scurt(l.Motiv, 200);
-            if (l.Imprimanta != string.Empty) c2["imprimanta"] = Scurt(l.Imprimanta, 200);
-            c2["fisier"] = l.InFisier;
+            if (ok) raport["pagini"] = l.Pagini; else raport["motiv"] = Scurt(l.Motiv, 200);
+            if (l.Imprimanta != string.Empty) raport["imprimanta"] = Scurt(l.Imprimanta, 200);
+            raport["fisier"] = l.InFisier;
             Raspuns rasp = Retea.Cere(c.Server, "POST", ok ? "/api/imprimanta/gata"
-                : "/api/imprimanta/eroare", c2, c.Cheie, 20000);
+                : "/api/imprimanta/eroare", raport, c.Cheie, 20000);
             if (rasp.Cod == 401) { Dezlegat(rasp); return false; }
             // The job file stays in place, so the same result is sent again on the next pass.
             if (rasp.Trecator) { Offline(rasp); SpuneOData("„" + l.Titlu + "”: rezultatul n-a ajuns la aplicație (" + rasp.Mesaj + ") — îl trimit iar"); return false; }
@@ -555,15 +555,15 @@ namespace VanzariPrint
                 string fis = FisierPentru(impr, "proba", doc.Titlu);
                 Jurnal.Scrie("tipăresc pagina de probă la " + (impr != string.Empty ? impr : "(nicio imprimantă)")
                     + (fis != null ? " -> " + fis : string.Empty));
-                int tip;
+                int pagini;
                 string motiv;
                 // Test pages use a time-based id and are never reported to the server.
                 string id = "proba-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
                 bool ok = Tiparire.Tipareste(doc, impr, fis, id, new Action<string>(Avert),
-                    new Action(TineInViata), new Func<bool>(Renunta), out tip, out motiv);
+                    new Action(TineInViata), new Func<bool>(Renunta), out pagini, out motiv);
                 LucrareInCurs l = new LucrareInCurs();
                 l.Titlu = doc.Titlu;
-                l.Pagini = tip;
+                l.Pagini = pagini;
                 l.Motiv = motiv ?? string.Empty;
                 Rezultat(l, ok, fis);
             }

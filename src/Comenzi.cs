@@ -27,15 +27,15 @@ namespace VanzariPrint
             Fonturi.Incarca();
             string printer = opt.Imprimanta ?? Tiparire.Implicita();
             DesenDoc dd = opt.Poz[0] == "proba" ? DesenNou.Proba(Config.Citeste(opt.FisierConfig), printer) : DesenDoc.DinFisier(opt.Poz[0]);
-            string dosar = opt.Pdf;
+            string fisier = opt.Pdf;
             // When --pdf is not given, the output name comes from the document title (at most 80
             // characters) in DirTiparite.
-            if (dosar == null && Tiparire.EFisier(printer))   // virtual PDF printer: needs to know where to save the file
-                dosar = Path.Combine(opt.DirTiparite, Fisiere.NumeBun(dd.Titlu, 80) + Tiparire.Extensie(printer));
+            if (fisier == null && Tiparire.EFisier(printer))   // virtual PDF printer: needs to know where to save the file
+                fisier = Path.Combine(opt.DirTiparite, Fisiere.NumeBun(dd.Titlu, 80) + Tiparire.Extensie(printer));
             int pag; string eroare;
             string marca = "linie-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
-            bool ok = Tiparire.Tipareste(dd, printer, dosar, marca, delegate(string s) { Consola.Eroare("atenție: " + s); }, null, null, out pag, out eroare);
-            if (ok) Consola.Scrie("tipărit: " + pag + " pagini la " + printer + (dosar != null ? " -> " + dosar : ""));
+            bool ok = Tiparire.Tipareste(dd, printer, fisier, marca, delegate(string s) { Consola.Eroare("atenție: " + s); }, null, null, out pag, out eroare);
+            if (ok) Consola.Scrie("tipărit: " + pag + " pagini la " + printer + (fisier != null ? " -> " + fisier : ""));
             else Consola.Eroare("n-a mers: " + eroare);
             return ok ? 0 : 1;
         }
@@ -61,9 +61,9 @@ namespace VanzariPrint
         {
             Jurnal.Deschide(opt.FisierJurnal);
             // Probed before stopping, only so the message can tell "not running" from "stopped".
-            bool radica = Instalare.Merge(opt);
+            bool eraPornit = Instalare.Merge(opt);
             bool oprit = Instalare.OpresteRulant(opt, 120000);
-            Consola.Scrie(!radica ? "nu era pornit" : oprit ? "oprit" : "nu s-a oprit");
+            Consola.Scrie(!eraPornit ? "nu era pornit" : oprit ? "oprit" : "nu s-a oprit");
             return oprit ? 0 : 1;
         }
 

@@ -30,8 +30,8 @@ namespace VanzariPrint
             {
                 // The first word of a line is never tested against the width, so a single word
                 // wider than `lat` still gets its own line instead of looping or being dropped.
-                string omg = rand == string.Empty ? cuv : rand + " " + cuv;
-                if (rand != string.Empty && fnt.Latime(omg, m) > lat)
+                string randNou = rand == string.Empty ? cuv : rand + " " + cuv;
+                if (rand != string.Empty && fnt.Latime(randNou, m) > lat)
                 {
                     // For centred text the anchor is the middle of the box, so x is shifted by
                     // half the width.
@@ -43,7 +43,7 @@ namespace VanzariPrint
                 }
                 else
                 {
-                    rand = omg;
+                    rand = randNou;
                 }
             }
             // An empty input string or one that ended exactly on a break leaves nothing to flush.

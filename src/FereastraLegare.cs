@@ -103,9 +103,9 @@ namespace VanzariPrint
 		foreach (string s in imp) cImprimanta.Items.Add(s);
 		// A printer passed in wins over the Windows default; matching ignores case, and if neither
 		// is found the first printer is selected.
-		string alsa = !string.IsNullOrEmpty(imprimanta) ? imprimanta : implicita;
+		string aleasa = !string.IsNullOrEmpty(imprimanta) ? imprimanta : implicita;
 		foreach (string s in imp)
-			if (string.Equals(s, alsa, StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(s, aleasa, StringComparison.OrdinalIgnoreCase))
 				cImprimanta.SelectedItem = s;
 		if (cImprimanta.SelectedIndex < 0 && cImprimanta.Items.Count > 0) cImprimanta.SelectedIndex = 0;
 		// With no printers installed the list gets one placeholder entry and is locked, so

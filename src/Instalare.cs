@@ -353,7 +353,7 @@ namespace VanzariPrint
                     expira = "<EndBoundary>" + fined.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + "</EndBoundary>";
                     stergere = "<DeleteExpiredTaskAfter>PT0S</DeleteExpiredTaskAfter>";
                 }
-                string dep = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n"
+                string xml = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n"
                     + "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">\r\n"
                     + "  <RegistrationInfo><Description>VANZARI print: repornește programul calculatorului de print dacă s-a oprit (o dată pe minut).</Description></RegistrationInfo>\r\n"
                     + "  <Triggers><TimeTrigger><Repetition><Interval>PT1M</Interval><StopAtDurationEnd>false</StopAtDurationEnd></Repetition>"
@@ -369,7 +369,7 @@ namespace VanzariPrint
                     + "<WorkingDirectory>" + SecurityElement.Escape(opt.Baza) + "</WorkingDirectory></Exec></Actions>\r\n</Task>\r\n";
                 // The XML header declares UTF-16, so the file must be written as Encoding.Unicode
                 // to match.
-                File.WriteAllText(xf, dep, Encoding.Unicode);
+                File.WriteAllText(xf, xml, Encoding.Unicode);
                 string iesire;
                 // /F overwrites an existing task with the same name, so creating it again is also
                 // an update.

@@ -138,7 +138,7 @@ namespace VanzariPrint
             string simbolic = string.IsNullOrEmpty(id) ? string.Empty : "[" + id + "]";
             string nume = (string.IsNullOrEmpty(d.Titlu) ? "VANZARI" : d.Titlu)
                 + (simbolic != string.Empty ? " " + simbolic : string.Empty);
-            string numerImprimanta = imprimanta;
+            string numeImprimanta = imprimanta;
             try
             {
                 lock (lacat)
@@ -163,7 +163,7 @@ namespace VanzariPrint
                     }
                     // The resolved name, which may be the default printer, is what the queue
                     // lookup later opens.
-                    numerImprimanta = pd.PrinterSettings.PrinterName;
+                    numeImprimanta = pd.PrinterSettings.PrinterName;
                     if (fisier != null)
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(fisier));
@@ -260,7 +260,7 @@ namespace VanzariPrint
             pagini = facute;
             // Only jobs sent to a real printer are followed in the Windows queue; output written
             // to a file returns at once.
-            if (fisier == null) return CoadaWindows.Urmareste(numerImprimanta, nume, simbolic, facute, tine, renunta, out eroare);
+            if (fisier == null) return CoadaWindows.Urmareste(numeImprimanta, nume, simbolic, facute, tine, renunta, out eroare);
             return true;
         }
 
