@@ -493,8 +493,8 @@ namespace VanzariPrint
                         impr != string.Empty ? impr : "(nicio imprimantă)",
                         fis != null ? " -> " + fis : string.Empty));
                     string motiv;
-                    Tiparire.Tipareste(doc, impr, fis, l.Id, new Action<string>(Avert),
-                        new Action(TineInViata), new Func<bool>(Renunta), out pagini, out motiv);
+                    Tiparire.Tipareste(doc, impr, fis, l.Id, Avert,
+                        TineInViata, Renunta, out pagini, out motiv);
                     gre = motiv;
                 }
                 l.Pagini = pagini;
@@ -559,8 +559,8 @@ namespace VanzariPrint
                 string motiv;
                 // Test pages use a time-based id and are never reported to the server.
                 string id = "proba-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
-                bool ok = Tiparire.Tipareste(doc, impr, fis, id, new Action<string>(Avert),
-                    new Action(TineInViata), new Func<bool>(Renunta), out pagini, out motiv);
+                bool ok = Tiparire.Tipareste(doc, impr, fis, id, Avert,
+                    TineInViata, Renunta, out pagini, out motiv);
                 LucrareInCurs l = new LucrareInCurs();
                 l.Titlu = doc.Titlu;
                 l.Pagini = pagini;

@@ -238,13 +238,10 @@ sealed class Tava : ApplicationContext {
     gi.DropDownItems.Add(implicita);
     gi.DropDownItems.Add(new ToolStripSeparator());
     foreach (string p in Tiparire.Imprimante()) {
-      // Copies the loop variable so each delegate captures its own printer name under C# 4 foreach
-      // semantics.
-      string pp = p;
-      ToolStripMenuItem it = new ToolStripMenuItem(pp, null, delegate { AlegeImprimanta(pp); });
+      ToolStripMenuItem it = new ToolStripMenuItem(p, null, delegate { AlegeImprimanta(p); });
       // Printer names are matched ignoring case; an empty saved name means the Windows default
       // entry is ticked instead.
-      it.Checked = string.Equals(c.Imprimanta, pp, StringComparison.OrdinalIgnoreCase);
+      it.Checked = string.Equals(c.Imprimanta, p, StringComparison.OrdinalIgnoreCase);
       gi.DropDownItems.Add(it);
     }
     meniu.Items.Add(gi);
