@@ -90,11 +90,11 @@ namespace VanzariPrint
             DesenNou d = new DesenNou();
 
             // Chenarul la 1 cm de marginea foii și banda de sus.
-            d.R(1 * MM * 10, 1 * MM * 10, 210 * MM - 1 * MM * 20, 297 * MM - 1 * MM * 20,
+            d.R(10 * MM, 10 * MM, 210 * MM - 20 * MM, 297 * MM - 20 * MM,
                 null, "#1e3a8a", 0.8, null);
             // Header band: filled only (null outline colour, zero line width), 26 mm tall inside
             // the 1 cm frame.
-            d.R(1 * MM * 10, 1 * MM * 10, 210 * MM - 1 * MM * 20, 26 * MM, "#e8edf6", null, 0,
+            d.R(10 * MM, 10 * MM, 210 * MM - 20 * MM, 26 * MM, "#e8edf6", null, 0,
                 null);
 
             d.T(210 * MM / 2, 24 * MM, 20, "b", "#1e3a8a",
@@ -112,23 +112,23 @@ namespace VanzariPrint
                 new string[] { "Versiunea programului:", Program.VERSIUNE },
             };
             // Rows start 50 mm from the top and advance 7 mm each, so the six rows end near 92 mm.
-            double y = 5 * MM * 10;
+            double y = 50 * MM;
             foreach (string[] linie in linii)
             {
-                d.T(2 * MM * 10, y, 11, "b", "#000000", linie[0], "l");
+                d.T(20 * MM, y, 11, "b", "#000000", linie[0], "l");
                 d.T(78 * MM, y, 11, "n", "#000000", linie[1], "l");
                 y += 7 * MM;
             }
             y += 4 * MM;
-            d.Rupt(2 * MM * 10, y, 170 * MM, 11, "n", "#000000",
+            d.Rupt(20 * MM, y, 170 * MM, 11, "n", "#000000",
                 "Diacritice: ĂÂÎȘȚ ăâîșț — trebuie să arate ca aici, nu cu semne ciudate.", "l");
 
             // Linia de măsură: 10 cm fix, semne la fiecare jumătate de cm, cifre la fiecare cm.
-            double x0 = 2 * MM * 10;
+            double x0 = 20 * MM;
             // The ruler baseline sits at 125 mm; ticks are drawn upward from it and numbers below
             // it.
             double sus = 125 * MM;
-            d.T(2 * MM * 10, sus - 9 * MM, 11, "b", "#000000",
+            d.T(20 * MM, sus - 9 * MM, 11, "b", "#000000",
                 "Linia de mai jos are exact 10 cm:", "l");
             d.L(x0, sus, x0 + 100 * MM, sus, 0.8, "#000000", null);
             // 21 ticks spaced 5 mm apart span 0..100 mm; even indices are full-centimetre marks, 4
@@ -146,7 +146,7 @@ namespace VanzariPrint
             }
             d.T(x0 + 100 * MM + 3 * MM, sus + MM, 9, "n", "#555555", "cm", "l");
 
-            d.Rupt(2 * MM * 10, sus + 13 * MM, 170 * MM, 10, "n", "#555555",
+            d.Rupt(20 * MM, sus + 13 * MM, 170 * MM, 10, "n", "#555555",
                 "Dacă pe hârtie iese mai scurtă, imprimanta micșorează foaia: alege „Mărime reală” "
                 + "(100%) în setările ei.", "l");
 
@@ -161,7 +161,7 @@ namespace VanzariPrint
             // at 20+170 = 190 mm, inside the frame.
             double p = 160 * MM;
             const double LAT = 50 * MM;
-            double xf = 2 * MM * 10;
+            double xf = 20 * MM;
             foreach (string[] fr in forme)
             {
                 double mj = xf + LAT / 2;
@@ -175,7 +175,7 @@ namespace VanzariPrint
                 xf += 60 * MM;
             }
 
-            d.Rupt(2 * MM * 10, 268 * MM, 170 * MM, 9, "n", "#555555",
+            d.Rupt(20 * MM, 268 * MM, 170 * MM, 9, "n", "#555555",
                 "Chenarul albastru e la 1 cm de marginea foii. Dacă îi lipsește o bucată, imprimanta nu "
                 + "tipărește atât de aproape de margine.", "c");
 
