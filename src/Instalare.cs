@@ -20,7 +20,7 @@ namespace VanzariPrint
     {
         private const string RUN = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-        // ---- cine merge: un mutex în Global\; cine îl deține, rulează ----
+        // ---- cine merge: un mutex în Local\; cine îl deține, rulează ----
 
         public static bool IaMutex(Mutex m, int ms)
         {
